@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    public class OutlookCalendarDayViewLoader : IDayViewLoader
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        public OutlookCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            ThreadHelper.QueueUserWorkItem(delegate
+            {
+                try
+                {
+                    foreach (var timeline in timelinesWithTimestamps.Keys)
+                    {
+                        try
+                        {
+                            var outlookCalendarTimeline = (OutlookCalendarTimeline)timeline;
+
+                            onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[0], null)), null);
+                        }
+                        catch (Exception ex)
+                        {
+                            ApplicationLog.WriteError(ex);
+                            onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ApplicationLog.WriteError(ex);
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+                }
+            });
+        }
+    }
+}
