@@ -48,7 +48,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         List<Finkit.ManicTime.Plugins.Activities.Activity> activities = new List<Finkit.ManicTime.Plugins.Activities.Activity>();
         OutlookGroups groups = new OutlookGroups();
 
-        object categories = Invoke(outlook, "Categories", System.Reflection.BindingFlags.InvokeMethod, new object[] {"Name"});
+        object categories = Invoke(outlook, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] {"MAPI"});
         try
         {
           var enumerable = (System.Collections.IEnumerable)Invoke(categories, "Categories", System.Reflection.BindingFlags.GetProperty, new object[] { });
@@ -86,7 +86,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           Invoke(itemsObject, "Sort", System.Reflection.BindingFlags.InvokeMethod, new object[] { "[Start]", false });
           Invoke(itemsObject, "IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, new object[] { true });
           object restrictionObject = Invoke(itemsObject, "Restrict", System.Reflection.BindingFlags.InvokeMethod, new object[] { restrictionString });
-          object originalRestrictionObject = Invoke(restrictionObject, "GetOriginalItemFirst", System.Reflection.BindingFlags.InvokeMethod, null);
+          object originalRestrictionObject = Invoke(restrictionObject, "GetFirst", System.Reflection.BindingFlags.InvokeMethod, null);
           groups.SetDefaultGroup(calendarCategoryGroup);
           Dictionary<string, Finkit.ManicTime.Plugins.Groups.Group> categoryGroups = new Dictionary<string, Finkit.ManicTime.Plugins.Groups.Group>();
           while (originalRestrictionObject != null)

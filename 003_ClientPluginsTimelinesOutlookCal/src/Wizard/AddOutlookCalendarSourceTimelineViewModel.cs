@@ -203,9 +203,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 if (State.EditedTimeline == null)
                 {
                     outlookCalendarTimeline =
-                        (OutlookCalendarTimeline)timelineFactory.Create(nameof(OutlookCalendarTimeline), nameof(OutlookCalendarTimeline));
+                        (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.SourceTypeName);
 
-                    outlookCalendarTimeline.SourceTypeName = nameof(OutlookCalendarTimeline);
+                    outlookCalendarTimeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                     outlookCalendarTimeline = (OutlookCalendarTimeline)State.EditedTimeline;

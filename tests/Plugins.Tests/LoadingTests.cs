@@ -1,0 +1,21 @@
+using HostRunner;
+using Xunit;
+
+namespace Plugins.Tests;
+
+public class LoadingTests
+{
+    [Theory]
+    [InlineData("ManicTime/OutlookCalendar")]
+    public void HostLoadsThePlugin(string typeName)
+    {
+        var registry = Host.Load(Path.GetTempPath()).Registry;
+
+        Assert.Contains(typeName, registry.TimelineTypes.Keys);
+        Assert.NotNull(registry.SourceTypes[typeName].HelpTopic);
+        Assert.Contains(typeName, registry.DayViewLoaders.Keys);
+        Assert.Contains(typeName, registry.ActivityFetchers.Keys);
+        Assert.Contains(typeName, registry.AddTimelineViewModelFactories.Keys);
+        Assert.Equal(typeName, registry.Create(typeName, typeName).TypeName);
+    }
+}
