@@ -1,5 +1,4 @@
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Globalization.Timelines;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
@@ -41,13 +40,13 @@ public class GoogleCalendarImporter
                 {
                     var startTime = e.StartTime;
                     if (startTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift))
-                        return true;
+                        return false;
                     var            endTime           = e.EndTime;
                     DateTime endTimeToCheckAgainstTo = endTime.DateTime.FromUnshiftedDateTime();
-                    return endTimeToCheckAgainstTo < to.AsStartDate(dayStartShift);
+                    return endTimeToCheckAgainstTo >= to.AsStartDate(dayStartShift);
                 }
 
-                return false;
+                return e.StartTime.DateTime < to && e.EndTime.DateTime > from;
             }).Select(calendarEvent =>
             {
                 var activity = createActivity();
@@ -58,9 +57,9 @@ public class GoogleCalendarImporter
                 activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
                 activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
 
-                if (calendarEvent.IsAllDay)
+                activity.Group = groupActivity;
+                if (!calendarEvent.IsAllDay)
                 {
-                    activity.Group = groupActivity;
                     if (from > calendarEvent.StartTime.DateTime)
                     {
                         activity.StartTime = from;
@@ -86,6 +85,7 @@ public class GoogleCalendarImporter
                 {
                     activity.StartTime = from;
                     activity.EndTime   = to;
+                    activity.IsActive  = false;
                 }
 
                 return activity;

@@ -8,8 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
-using Finkit.ManicTime.Common.Diagnostics;
-using Finkit.ManicTime.Common.Diagnostics.Outputs;
 using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
@@ -26,6 +24,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 {
     public class GoogleCalendarService
     {
+        /// <summary>The Google Calendar API's address; settable to point the plug-in at another server.</summary>
+        public static string BaseUri { get; set; } = "https://www.googleapis.com/calendar/v3/";
+
         readonly FileDataStore fileDataStore;
         readonly string clientSecret;
         readonly string clientId;
@@ -130,6 +131,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 new BaseClientService.Initializer
                 {
                     HttpClientInitializer = credentials,
+                    BaseUri = BaseUri,
                     ApplicationName = "ManicTime client plugin"
                 }
                 );

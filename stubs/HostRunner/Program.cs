@@ -15,6 +15,9 @@ using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ClientPlugins.Timelines.GoogleCalendar;
+using Google.Apis.Auth.OAuth2.Responses;
+using Google.Apis.Util.Store;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
@@ -92,6 +95,10 @@ public class Host
         timeline.DisplayName = entry.DisplayName;
         foreach (var (name, value) in entry.Properties ?? [])
             timeline.Properties[name] = value;
+        // Sign-in is not rebuilt: a Google timeline starts with the token a finished sign-in leaves in the plug-in's store.
+        if (entry.AccessToken != null)
+            new FileDataStore(Contexts[(string)timeline.TimelineType.Spec].ContentDir, true).StoreAsync(entry.TimelineKey,
+                new TokenResponse { AccessToken = entry.AccessToken, ExpiresInSeconds = 3600, IssuedUtc = DateTime.UtcNow }).Wait();
         return timeline;
     }
 
@@ -120,7 +127,7 @@ public class Host
         $"{a.StartTime:yyyy-MM-dd HH:mm} - {a.EndTime:yyyy-MM-dd HH:mm}  {a.DisplayName}  [{a.Group?.DisplayName} #{a.Group?.Color:X6}]{(a.IsActive ? "" : "  inactive")}";
 }
 
-public record TimelineEntry(string TimelineType, string SourceType, string TimelineKey, string DisplayName, Dictionary<string, JsonElement> Properties);
+public record TimelineEntry(string TimelineType, string SourceType, string TimelineKey, string DisplayName, Dictionary<string, JsonElement> Properties, string AccessToken);
 
 public static class Program
 {
@@ -137,6 +144,15 @@ public static class Program
 
     public static int Run(string[] args, TextWriter output)
     {
+        if (args is ["--data", var dataFile, .. var rest])
+        {
+            var (server, address) = StandInServer.Server.Start(dataFile);
+            using (server)
+            {
+                GoogleCalendarService.BaseUri = address + "calendar/v3/";
+                return Run(rest, output);
+            }
+        }
         var host = Host.Load(Path.Combine(Path.GetTempPath(), "host-runner", Guid.NewGuid().ToString("N")));
         switch (args)
         {

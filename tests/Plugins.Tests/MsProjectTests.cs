@@ -4,7 +4,6 @@ using Xunit;
 
 namespace Plugins.Tests;
 
-[Collection("host")]
 public class MsProjectTests
 {
     [Fact]

@@ -1,6 +1,5 @@
 using ClientPlugins.Timelines.OutlookCalendar;
 using Finkit.ManicTime.Plugins.Groups;
-using HostRunner;
 using Xunit;
 
 namespace Plugins.Tests;
@@ -17,13 +16,7 @@ public class OutlookTests
     [InlineData("activities", "2026-12-17", "2026-12-18")]
     public void WithoutOutlookTheHostIsHandedTheImportersError(params string[] command)
     {
-        var file = Path.GetTempFileName();
-        File.WriteAllText(file, Timelines);
-        var output = new StringWriter();
-
-        Program.Run([command[0], file, .. command[1..]], output);
-
-        Assert.Equal(["Outlook (ManicTime/OutlookCalendar)", "  error: Value cannot be null. (Parameter 'type')"], output.ToString().Trim().Split(Environment.NewLine));
+        Assert.Equal(["Outlook (ManicTime/OutlookCalendar)", "  error: Value cannot be null. (Parameter 'type')"], Runner.Run(Timelines, command));
     }
 
     [Fact]

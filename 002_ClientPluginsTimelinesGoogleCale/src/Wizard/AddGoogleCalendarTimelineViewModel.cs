@@ -5,13 +5,13 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard;
@@ -208,9 +208,9 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 		{
 			if (credentials == null)
 				return false;
-			timeline = (GoogleCalendarTimeline)timelineFactory.Create("Google Calendar", "");
+			timeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.SourceTypeName);
 			timeline.TimelineKey = serviceKey;
-			timeline.SourceTypeName = "Google Calendar";
+			timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
 			timeline.SourceAddress = "";
 		}
 		else
