@@ -12,7 +12,7 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
-using ManicTimeOffice365Calendar;
+using ManicTime.Office365Calendar;
 using Microsoft.Identity.Client;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
@@ -44,7 +44,7 @@ public partial class ExchangeCalendarActivityFetcher : IActivityFetcher
 
         var event2ActivityList = GetExchangeActivities(dict, m_Credentials, m_Office365CalenderService,
             new DayStartShift(m_GlobalAppSettings.DayStartHour), newGroupFunc, newActivityFunc,
-            startDate, endDate);
+            startDate, endDate, timeline);
 
         var activities = event2ActivityList.OrderBy(a => a.EndTime);
 

@@ -7,14 +7,13 @@ using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Configuration;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Time;
-using ManicTimeOffice365Calendar;
+using ManicTime.Office365Calendar;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
@@ -44,7 +43,7 @@ public partial class ExchangeCalendarDayViewLoader : IDayViewLoader
             {
                 Func<Group> newGroupFunc = (() => m_TimelineEntityFactory.Create<Group>(timeline));
                 Func<Activity> newActivityFunc = (() => m_TimelineEntityFactory.Create<Activity>(timeline));
-                var activities = GetExchangeActivities(new Dictionary<string, Group>(), m_Credentials, m_Office365CalenderService, new DayStartShift(m_GlobalAppSettings.DayStartHour), newGroupFunc, newActivityFunc, fromLocalTime, toLocalTime);
+                var activities = GetExchangeActivities(new Dictionary<string, Group>(), m_Credentials, m_Office365CalenderService, new DayStartShift(m_GlobalAppSettings.DayStartHour), newGroupFunc, newActivityFunc, fromLocalTime, toLocalTime, timeline);
                 var result = new DayViewLoadResult(activities.ToArray<Activity>(), new Folder[0], null);
                 resultDictionary.Add(timeline, result);
             }

@@ -140,7 +140,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       group.Color = ColorHelper.RgbValuesToColor((byte) 0, (byte) 0, (byte) 0);
       foreach (CalendarItemType calendarItemType in calendarItems)
       {
-        if (calendarItemType.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != calendarItemType.Start.ToLocalTime())
+        if (calendarItemType.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != calendarItemType.Start.ToLocalTime()
+            || !calendarItemType.IsAllDayEvent && (calendarItemType.Start.ToLocalTime() >= to || calendarItemType.End.ToLocalTime() <= from))
           continue;
         Activity activity = getNewActivity();
         activity.SourceId = calendarItemType.ItemId.Id;

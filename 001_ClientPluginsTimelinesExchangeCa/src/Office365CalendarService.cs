@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Client.Main.Logic;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Server.Timelines.Schema;
-using Oblatix.ManicTime.Server.Timelines.Schema.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Logic;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
-using ServiceReference;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {

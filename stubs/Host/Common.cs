@@ -131,7 +131,17 @@ namespace Finkit.ManicTime.Shared.Helpers
 {
     public static class ThreadHelper
     {
-        public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());
+        public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                Logging.ApplicationLog.WriteError(e);
+            }
+        });
     }
 
     public static class ColorHelper

@@ -15,11 +15,13 @@ using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using ClientPlugins.Timelines.GoogleCalendar;
 using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Util.Store;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Office365Calendar;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace HostRunner;
@@ -94,7 +96,7 @@ public class Host
         timeline.TimelineKey = entry.TimelineKey;
         timeline.DisplayName = entry.DisplayName;
         foreach (var (name, value) in entry.Properties ?? [])
-            timeline.Properties[name] = value;
+            timeline.Properties[name] = value.ValueKind == JsonValueKind.String ? value.GetString() : value;
         // Sign-in is not rebuilt: a Google timeline starts with the token a finished sign-in leaves in the plug-in's store.
         if (entry.AccessToken != null)
             new FileDataStore(Contexts[(string)timeline.TimelineType.Spec].ContentDir, true).StoreAsync(entry.TimelineKey,
@@ -109,7 +111,7 @@ public class Host
         var loaded = new TaskCompletionSource<(DayViewLoadResult Result, Exception Error)>(TaskCreationOptions.RunContinuationsAsynchronously);
         loader.BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, day.DayNumber.AsStartDateTime(shift), day.DayNumber.AsEndDateTime(shift),
             (results, error) => loaded.TrySetResult((results.GetValueOrDefault(timeline), error)));
-        if (!loaded.Task.Wait(TimeSpan.FromMinutes(1)))
+        if (!loaded.Task.Wait(TimeSpan.FromSeconds(30)))
             return ["error: the day view loader gave no answer"];
         var (result, loadError) = loaded.Task.Result;
         return loadError != null ? [$"error: {loadError.Message}"] : result.Activities.OrderBy(a => a.StartTime).Select(Format);
@@ -150,6 +152,8 @@ public static class Program
             using (server)
             {
                 GoogleCalendarService.BaseUri = address + "calendar/v3/";
+                DataAccessApi.BaseAddress = address + "v1.0/";
+                ExchangeCalendarService.ServiceUri = new Uri(address + "EWS/Exchange.asmx");
                 return Run(rest, output);
             }
         }

@@ -89,7 +89,8 @@ public static class Server
                 context.Response.Headers.WWWAuthenticate = "Basic realm=\"EWS\"";
                 return Results.Unauthorized();
             }
-            var view = XDocument.Load(context.Request.Body).Descendants(M + "CalendarView").Single();
+            var requestXml = await XDocument.LoadAsync(context.Request.Body, LoadOptions.None, context.RequestAborted);
+            var view = requestXml.Descendants(M + "CalendarView").Single();
             var calendar = data.Calendars.First(c => c.IsDefault);
             var items = InRange(data, calendar.Id, ((DateTimeOffset)view.Attribute("StartDate")).UtcDateTime, ((DateTimeOffset)view.Attribute("EndDate")).UtcDateTime)
                 .Select(e => new XElement(T + "CalendarItem",

@@ -6,6 +6,7 @@ namespace Plugins.Tests;
 public class LoadingTests
 {
     [Theory]
+    [InlineData("ManicTime/ExchangeCalendar")]
     [InlineData("ManicTime/GoogleCalendar")]
     [InlineData("ManicTime/OutlookCalendar")]
     public void HostLoadsThePlugin(string typeName)

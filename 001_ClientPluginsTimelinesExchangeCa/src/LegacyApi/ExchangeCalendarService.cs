@@ -8,11 +8,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
     public class ExchangeCalendarService
     {
+        /// <summary>The Exchange Web Services address; settable to point the plug-in at another server.</summary>
+        public static Uri ServiceUri { get; set; } = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
             #region Configure ExchangeServicePortTypeClient
 
-            Uri uri = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+            Uri uri = ServiceUri;
 
             BasicHttpBinding binding = new BasicHttpBinding();
             binding.Security.Mode = BasicHttpSecurityMode.Transport;

@@ -268,8 +268,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 				ExchangeCalendarTimeline timeline;
 				if (State.EditedTimeline == null)
 				{
-					timeline = (ExchangeCalendarTimeline)timelineFactory.Create("Office 365 Calendar", "Office 365 Calendar");
-					timeline.SourceTypeName = "Office 365 Calendar";
+					timeline = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName);
+					timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
 				}
 				else
 				{

@@ -1,0 +1,11 @@
+using Finkit.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+
+public partial class AddExchangeCalendarSourceTimelineView : ViewControl
+{
+    public AddExchangeCalendarSourceTimelineView()
+    {
+        InitializeComponent();
+    }
+}
