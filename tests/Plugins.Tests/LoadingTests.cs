@@ -17,7 +17,7 @@ public class LoadingTests
         Assert.NotNull(registry.SourceTypes[typeName].HelpTopic);
         Assert.Contains(typeName, registry.DayViewLoaders.Keys);
         Assert.Contains(typeName, registry.ActivityFetchers.Keys);
-        Assert.Contains(typeName, registry.AddTimelineViewModelFactories.Keys);
+        Assert.Equal(registry.SourceTypes[typeName].HelpTopic, registry.AddTimelineViewModelFactories[typeName]().HelpTopic);
         Assert.Equal(typeName, registry.Create(typeName, typeName).TypeName);
     }
 }
