@@ -2,6 +2,8 @@
 // plug-in's service configurator, creates every [Plugin] class, then runs the command a user would trigger.
 using System.Reflection;
 using System.Text.Json;
+using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
+using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Timelines.Messaging;
@@ -15,8 +17,6 @@ using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
-using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
-using ClientPlugins.Timelines.GoogleCalendar;
 using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Util.Store;
 using ManicTime;
