@@ -30,7 +30,7 @@ public static class Server
     private static readonly XNamespace T = "http://schemas.microsoft.com/exchange/services/2006/types";
 
     /// <summary>The file that clients trust (SSL_CERT_FILE): the server writes its certificate there when it starts.</summary>
-    public static string CertificateFile { get; } = Path.Combine(Path.GetTempPath(), "standin-server-cert.pem");
+    public static string CertificateFile { get; } = "/tmp/standin-server-cert.pem";
 
     /// <summary>Starts the server on a free loopback port; returns it and its base address.</summary>
     public static (WebApplication App, string BaseAddress) Start(string dataFile)
