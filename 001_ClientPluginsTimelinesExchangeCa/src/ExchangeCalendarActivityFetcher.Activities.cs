@@ -15,7 +15,13 @@ public partial class ExchangeCalendarActivityFetcher
         Office365CalendarService office365CalendarService, DayStartShift dayStartShift, Func<Group> newGroupFunc, Func<Activity> newActivityFunc,
         int startDate, int endDate, Timeline timeline)
     {
-        return ExchangeActivities.Get((ExchangeCalendarTimeline)timeline, credentials, office365CalendarService, m_IPE, dayStartShift,
-            newGroupFunc, newActivityFunc, startDate.AsStartDateTime(dayStartShift), endDate.AsEndDateTime(dayStartShift));
+        for (var date = endDate; date >= startDate; date--)
+        {
+            foreach (var activity in ExchangeActivities.Get((ExchangeCalendarTimeline)timeline, credentials, office365CalendarService, m_IPE, dayStartShift,
+                newGroupFunc, newActivityFunc, date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift)))
+            {
+                yield return activity;
+            }
+        }
     }
 }

@@ -8,6 +8,8 @@ public class ExchangeTests
 {
     private const string Graph = """{ "AccessToken": "stand-in-token", "ValidUntilUtc": "2099-01-01T00:00:00Z", "SerializedTokenCache": [] """;
 
+    private const string Legacy = """{ "ExchangeCredentials_Username": "legacy@example.com", "ExchangeCredentials_Password": "legacy-password" }""";
+
     private static string Timeline(string name, string properties) => $$"""
         { "timelineType": "ManicTime/ExchangeCalendar", "sourceType": "ManicTime/ExchangeCalendar", "timelineKey": "{{name}}", "displayName": "{{name}}", "properties": {{properties}} }
         """;
@@ -15,7 +17,7 @@ public class ExchangeTests
     private static readonly string Timelines = $"""
         [{Timeline("Selected", Graph + """, "SelectedCalendars": [ "work", "home" ] }""")},
          {Timeline("Default", Graph + "}")},
-         {Timeline("Legacy", """{ "ExchangeCredentials_Username": "legacy@example.com", "ExchangeCredentials_Password": "legacy-password" }""")}]
+         {Timeline("Legacy", Legacy)}]
         """;
 
     [Fact]
@@ -53,13 +55,26 @@ public class ExchangeTests
     }
 
     [Fact]
-    public void ActivitiesGiveTheRangesEvents()
+    public void ActivitiesGiveEachDayOfTheRangeAsItsDayView()
     {
         Assert.Equal([
             "Selected (ManicTime/ExchangeCalendar)",
+            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team)  [Work #AC725E]",
+            "  2026-12-18 13:00 - 2026-12-18 14:00  Review  [Work #AC725E]",
+            "  2026-12-18 16:00 - 2026-12-18 17:00  Dentist  [Home #D06B64]",
+            "  2026-12-18 00:00 - 2026-12-19 00:00  Offsite  [Work #AC725E]  inactive",
+            "  2026-12-18 22:00 - 2026-12-19 00:00  Release night  [Work #AC725E]",
             "  2026-12-19 00:00 - 2026-12-19 02:00  Release night  [Work #AC725E]",
-            "  2026-12-19 00:00 - 2026-12-20 00:00  Party  [Work #AC725E]  inactive"
-        ], Runner.Run($"[{Timeline("Selected", Graph + """, "SelectedCalendars": [ "work", "home" ] }""")}]", "activities", "2026-12-19", "2026-12-19"));
+            "  2026-12-19 00:00 - 2026-12-20 00:00  Party  [Work #AC725E]  inactive",
+            "Legacy (ManicTime/ExchangeCalendar)",
+            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team)  [Calendar #000000]",
+            "  2026-12-18 13:00 - 2026-12-18 14:00  Review  [Calendar #000000]",
+            "  2026-12-18 00:00 - 2026-12-19 00:00  Offsite  [Calendar #000000]  inactive",
+            "  2026-12-18 22:00 - 2026-12-19 00:00  Release night  [Calendar #000000]",
+            "  2026-12-19 00:00 - 2026-12-19 02:00  Release night  [Calendar #000000]",
+            "  2026-12-19 00:00 - 2026-12-20 00:00  Party  [Calendar #000000]  inactive"
+        ], Runner.Run($"[{Timeline("Selected", Graph + """, "SelectedCalendars": [ "work", "home" ] }""")}, {Timeline("Legacy", Legacy)}]",
+            "activities", "2026-12-18", "2026-12-19"));
     }
 
     [Fact]
