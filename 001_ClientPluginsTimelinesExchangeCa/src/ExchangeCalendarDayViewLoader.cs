@@ -38,16 +38,23 @@ public partial class ExchangeCalendarDayViewLoader : IDayViewLoader
     {
         ThreadHelper.QueueUserWorkItem((() =>
         {
-            Dictionary<Timeline, DayViewLoadResult> resultDictionary = new Dictionary<Timeline, DayViewLoadResult>();
-            foreach (var timeline in timelinesWithTimestamps.Keys.OrderBy(_ => _, o_OnlineCalendarTimelineComparer.Instance).Distinct())
+            try
             {
-                Func<Group> newGroupFunc = (() => m_TimelineEntityFactory.Create<Group>(timeline));
-                Func<Activity> newActivityFunc = (() => m_TimelineEntityFactory.Create<Activity>(timeline));
-                var activities = GetExchangeActivities(new Dictionary<string, Group>(), m_Credentials, m_Office365CalenderService, new DayStartShift(m_GlobalAppSettings.DayStartHour), newGroupFunc, newActivityFunc, fromLocalTime, toLocalTime, timeline);
-                var result = new DayViewLoadResult(activities.ToArray<Activity>(), new Folder[0], null);
-                resultDictionary.Add(timeline, result);
+                Dictionary<Timeline, DayViewLoadResult> resultDictionary = new Dictionary<Timeline, DayViewLoadResult>();
+                foreach (var timeline in timelinesWithTimestamps.Keys.OrderBy(_ => _, o_OnlineCalendarTimelineComparer.Instance).Distinct())
+                {
+                    Func<Group> newGroupFunc = (() => m_TimelineEntityFactory.Create<Group>(timeline));
+                    Func<Activity> newActivityFunc = (() => m_TimelineEntityFactory.Create<Activity>(timeline));
+                    var activities = GetExchangeActivities(new Dictionary<string, Group>(), m_Credentials, m_Office365CalenderService, new DayStartShift(m_GlobalAppSettings.DayStartHour), newGroupFunc, newActivityFunc, fromLocalTime, toLocalTime, timeline);
+                    var result = new DayViewLoadResult(activities.ToArray<Activity>(), new Folder[0], null);
+                    resultDictionary.Add(timeline, result);
+                }
+                onLoadComplete(resultDictionary, null);
             }
-            onLoadComplete(resultDictionary, null);
+            catch (Exception ex)
+            {
+                onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+            }
         }));
     }
 }

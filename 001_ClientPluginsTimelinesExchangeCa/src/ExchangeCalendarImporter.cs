@@ -82,7 +82,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Location location = calendarItem.Location;
             string str1 = (!string.IsNullOrEmpty(location != null ? location.DisplayName : null) ? $", at {calendarItem.Location.DisplayName}" : "");
             List<object> categories = calendarItem.Categories;
-            string str2 = ((categories != null ? (categories.Count > 0 ? 1 : 0) : 0) != 0 ? $", categories: {string.Join(", ", calendarItem.Categories)})" : "");
+            string str2 = ((categories != null ? (categories.Count > 0 ? 1 : 0) : 0) != 0 ? $", categories: {string.Join(", ", calendarItem.Categories)}" : "");
             activity.DisplayName = $"{subject}{str1}{str2}";
             string tooltipDescription = calendarItem.Subject;
             activity.Group = group;
@@ -147,7 +147,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         activity.SourceId = calendarItemType.ItemId.Id;
         string subject = calendarItemType.Subject;
         string str1 = !string.IsNullOrEmpty(calendarItemType.Location) ? $", at {calendarItemType.Location}" : "";
-        string str2 = calendarItemType.Categories != null && calendarItemType.Categories.Length != 0 ? $", categories: {string.Join(", ", calendarItemType.Categories)})" : "";
+        string str2 = calendarItemType.Categories != null && calendarItemType.Categories.Length != 0 ? $", categories: {string.Join(", ", calendarItemType.Categories)}" : "";
         activity.DisplayName = $"{subject}{str1}{str2}";
         string s = calendarItemType.Subject;
         activity.Group = group;

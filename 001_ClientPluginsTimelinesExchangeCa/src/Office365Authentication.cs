@@ -73,6 +73,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             catch (Exception ex)
             {
                 ApplicationLog.WriteError(ex);
+                throw;
             }
         }
 

@@ -37,18 +37,18 @@ public class ExchangeTests
         Assert.Equal([
             "Selected (ManicTime/ExchangeCalendar)",
             "  2026-12-18 00:00 - 2026-12-19 00:00  Offsite  [Work #AC725E]  inactive",
-            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team)  [Work #AC725E]",
+            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team  [Work #AC725E]",
             "  2026-12-18 13:00 - 2026-12-18 14:00  Review  [Work #AC725E]",
             "  2026-12-18 16:00 - 2026-12-18 17:00  Dentist  [Home #D06B64]",
             "  2026-12-18 22:00 - 2026-12-19 00:00  Release night  [Work #AC725E]",
             "Default (ManicTime/ExchangeCalendar)",
             "  2026-12-18 00:00 - 2026-12-19 00:00  Offsite  [Calendar #000000]  inactive",
-            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team)  [Calendar #000000]",
+            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team  [Calendar #000000]",
             "  2026-12-18 13:00 - 2026-12-18 14:00  Review  [Calendar #000000]",
             "  2026-12-18 22:00 - 2026-12-19 00:00  Release night  [Calendar #000000]",
             "Legacy (ManicTime/ExchangeCalendar)",
             "  2026-12-18 00:00 - 2026-12-19 00:00  Offsite  [Calendar #000000]  inactive",
-            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team)  [Calendar #000000]",
+            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team  [Calendar #000000]",
             "  2026-12-18 13:00 - 2026-12-18 14:00  Review  [Calendar #000000]",
             "  2026-12-18 22:00 - 2026-12-19 00:00  Release night  [Calendar #000000]"
         ], Runner.Run(Timelines, "dayview", "2026-12-18"));
@@ -59,7 +59,7 @@ public class ExchangeTests
     {
         Assert.Equal([
             "Selected (ManicTime/ExchangeCalendar)",
-            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team)  [Work #AC725E]",
+            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team  [Work #AC725E]",
             "  2026-12-18 13:00 - 2026-12-18 14:00  Review  [Work #AC725E]",
             "  2026-12-18 16:00 - 2026-12-18 17:00  Dentist  [Home #D06B64]",
             "  2026-12-18 00:00 - 2026-12-19 00:00  Offsite  [Work #AC725E]  inactive",
@@ -67,7 +67,7 @@ public class ExchangeTests
             "  2026-12-19 00:00 - 2026-12-19 02:00  Release night  [Work #AC725E]",
             "  2026-12-19 00:00 - 2026-12-20 00:00  Party  [Work #AC725E]  inactive",
             "Legacy (ManicTime/ExchangeCalendar)",
-            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team)  [Calendar #000000]",
+            "  2026-12-18 09:00 - 2026-12-18 09:15  Standup, at Room 1, categories: Team  [Calendar #000000]",
             "  2026-12-18 13:00 - 2026-12-18 14:00  Review  [Calendar #000000]",
             "  2026-12-18 00:00 - 2026-12-19 00:00  Offsite  [Calendar #000000]  inactive",
             "  2026-12-18 22:00 - 2026-12-19 00:00  Release night  [Calendar #000000]",
@@ -77,10 +77,12 @@ public class ExchangeTests
             "activities", "2026-12-18", "2026-12-19"));
     }
 
-    [Fact]
-    public void ATimelineWithoutTokenOrPasswordReportsIt()
+    [Theory]
+    [InlineData("activities", "2026-12-18", "2026-12-18")]
+    [InlineData("dayview", "2026-12-18")]
+    public void ATimelineWithoutTokenOrPasswordReportsIt(params string[] command)
     {
         Assert.Equal(["None (ManicTime/ExchangeCalendar)", "  error: no credentials/password, can't fetch the data"],
-            Runner.Run($"[{Timeline("None", "{}")}]", "activities", "2026-12-18", "2026-12-18"));
+            Runner.Run($"[{Timeline("None", "{}")}]", command));
     }
 }

@@ -23,7 +23,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 
             var endpointAddress = new EndpointAddress(uri);
 
-            var exchange = new ExchangeServicePortTypeClient(binding, endpointAddress);
+            using var exchange = new ExchangeServicePortTypeClient(binding, endpointAddress);
             exchange.ClientCredentials.UserName.UserName = username;
             exchange.ClientCredentials.UserName.Password = password;
 

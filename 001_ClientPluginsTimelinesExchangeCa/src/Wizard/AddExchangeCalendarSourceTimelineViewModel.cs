@@ -352,7 +352,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			{
 				int number;
 				if (string.IsNullOrEmpty(UpdateInterval) || int.TryParse(UpdateInterval, out number) == false)
-					UpdateInterval = "BrowseExchangeInputPage_AddEditReviewPage_UpdateIntervalOverWriteWarning";
+					UpdateInterval = "60";
 
 				if (AddOffice365Calendar())
 					return true;
