@@ -85,14 +85,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 await FetchColorsAsync(timelineKey);
             }
 
-            var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
             return await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, calendarColors)
                                          .ConfigureAwait(false);
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
             var calendarList = await GoogleApiService.GetCalendarListAsync(calendarService);
 
             return calendarList.Items.Select(ConvertApiCalendarToGoogleCalendarListItem).ToArray();
@@ -119,7 +119,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private async Task FetchColorsAsync(string timelineKey)
         {
-            var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
             calendarColors = await GoogleApiService.GetColorsAsync(calendarService);
         }
 

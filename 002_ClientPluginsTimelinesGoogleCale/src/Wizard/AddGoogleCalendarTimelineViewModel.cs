@@ -136,7 +136,14 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 		{
 			var editedTimeline = State.EditedTimeline;
 			Title = string.IsNullOrEmpty(editedTimeline.DisplayName) ? Translation.Current["Google Calendar"] : editedTimeline.DisplayName;
-			await RefreshCalendarList();
+			try
+			{
+				await RefreshCalendarList();
+			}
+			catch (Exception exception)
+			{
+				Error = exception;
+			}
 		}
 		AuthorizeCommand.CanExecute = isNewTimeline;
 	}
@@ -166,7 +173,8 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 		}
 		try
 		{
-			await RefreshCalendarList();
+			if (credentials != null)
+				await RefreshCalendarList();
 		}
 		catch (Exception exception)
 		{
@@ -217,7 +225,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 			timeline = (GoogleCalendarTimeline) State.EditedTimeline;
 		timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Google Calendar"];
 		timeline.UpdateInterval = TimeSpan.FromMinutes(5.0);
-		var items = CalendarList.Where(cal => cal.IsChecked).ToArray();
+		var items = CalendarList?.Where(cal => cal.IsChecked).ToArray() ?? [];
 		if (!items.Any())
 		{
 			Error = new ArgumentException("at least one calendar for displaying");
