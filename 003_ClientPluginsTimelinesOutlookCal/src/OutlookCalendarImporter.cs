@@ -152,6 +152,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             originalRestrictionObject = Invoke(restrictionObject, "GetNext", System.Reflection.BindingFlags.InvokeMethod, null);
           }
 
+          Marshal.ReleaseComObject(restrictionObject);
           Marshal.ReleaseComObject(itemsObject);
           Marshal.ReleaseComObject(calendarObject);
         }
