@@ -41,7 +41,7 @@ public partial class ExchangeCalendarDayViewLoader : IDayViewLoader
             try
             {
                 Dictionary<Timeline, DayViewLoadResult> resultDictionary = new Dictionary<Timeline, DayViewLoadResult>();
-                foreach (var timeline in timelinesWithTimestamps.Keys.OrderBy(_ => _, o_OnlineCalendarTimelineComparer.Instance).Distinct())
+                foreach (var timeline in timelinesWithTimestamps.Keys.OrderBy(_ => _, OnlineCalendarTimelineComparer.Instance).Distinct())
                 {
                     Func<Group> newGroupFunc = (() => m_TimelineEntityFactory.Create<Group>(timeline));
                     Func<Activity> newActivityFunc = (() => m_TimelineEntityFactory.Create<Activity>(timeline));

@@ -23,9 +23,9 @@ public static class ExchangeActivities
 }
 
 /// <summary>Orders online calendar timelines by name, then key, so that they load in a stable order.</summary>
-public class o_OnlineCalendarTimelineComparer : IComparer<Timeline>
+public class OnlineCalendarTimelineComparer : IComparer<Timeline>
 {
-    public static readonly o_OnlineCalendarTimelineComparer Instance = new();
+    public static readonly OnlineCalendarTimelineComparer Instance = new();
 
     public int Compare(Timeline x, Timeline y)
     {
