@@ -13,7 +13,7 @@ public class MsProjectRetriever : DocumentRetreiverBase
 {
     private readonly Dictionary<string, DocumentInfo> _cache = [];
 
-    private const uint UnknownError = 2147549450;
+    private const uint ServerCallRetryLater = 2147549450;
 
     protected override bool CheckForProcess(ApplicationInfo application)
     {
@@ -36,7 +36,7 @@ public class MsProjectRetriever : DocumentRetreiverBase
             return document;
         }
         catch (Exception e) when (((e as TargetInvocationException)?.InnerException ?? e) is COMException comException
-                                  && unchecked((uint)comException.ErrorCode) == UnknownError)
+                                  && unchecked((uint)comException.ErrorCode) == ServerCallRetryLater)
         {
             return _cache.GetValueOrDefault(instanceKey);
         }
