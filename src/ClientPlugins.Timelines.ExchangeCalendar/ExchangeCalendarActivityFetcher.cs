@@ -21,16 +21,16 @@ public partial class ExchangeCalendarActivityFetcher : IActivityFetcher
 {
     private readonly ITimelineEntityFactory m_TimelineEntityFactory;
     private readonly Office365Credentials m_Credentials;
-    private readonly Office365CalendarService m_Office365CalenderService;
+    private readonly Office365CalendarService m_Office365CalendarService;
     private readonly IPE m_IPE;
     private readonly GlobalAppSettings m_GlobalAppSettings;
 
-    public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+    public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
     {
         m_TimelineEntityFactory = timelineEntityFactory;
         m_Credentials = credentials;
-        m_Office365CalenderService = office365CalenderService;
-        m_IPE = iIpe;
+        m_Office365CalendarService = office365CalendarService;
+        m_IPE = ipe;
         m_GlobalAppSettings = globalAppSettings;
     }
 
@@ -42,7 +42,7 @@ public partial class ExchangeCalendarActivityFetcher : IActivityFetcher
         Func<Group> newGroupFunc = () => m_TimelineEntityFactory.Create<Group>(timeline);
         Func<Activity> newActivityFunc = () => m_TimelineEntityFactory.Create<Activity>(timeline);
 
-        var event2ActivityList = GetExchangeActivities(dict, m_Credentials, m_Office365CalenderService,
+        var event2ActivityList = GetExchangeActivities(dict, m_Credentials, m_Office365CalendarService,
             new DayStartShift(m_GlobalAppSettings.DayStartHour), newGroupFunc, newActivityFunc,
             startDate, endDate, timeline);
 

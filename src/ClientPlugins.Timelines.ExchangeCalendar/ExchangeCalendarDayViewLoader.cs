@@ -21,16 +21,16 @@ public partial class ExchangeCalendarDayViewLoader : IDayViewLoader
 {
     private readonly ITimelineEntityFactory m_TimelineEntityFactory;
     private readonly Office365Credentials m_Credentials;
-    private readonly Office365CalendarService m_Office365CalenderService;
+    private readonly Office365CalendarService m_Office365CalendarService;
     private readonly IPE m_IPE;
     private readonly GlobalAppSettings m_GlobalAppSettings;
 
-    public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+    public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
     {
         m_TimelineEntityFactory = timelineEntityFactory;
         m_Credentials = credentials;
-        m_Office365CalenderService = office365CalenderService;
-        m_IPE = iIpe;
+        m_Office365CalendarService = office365CalendarService;
+        m_IPE = ipe;
         m_GlobalAppSettings = globalAppSettings;
     }
 
@@ -45,7 +45,7 @@ public partial class ExchangeCalendarDayViewLoader : IDayViewLoader
                 {
                     Func<Group> newGroupFunc = (() => m_TimelineEntityFactory.Create<Group>(timeline));
                     Func<Activity> newActivityFunc = (() => m_TimelineEntityFactory.Create<Activity>(timeline));
-                    var activities = GetExchangeActivities(new Dictionary<string, Group>(), m_Credentials, m_Office365CalenderService, new DayStartShift(m_GlobalAppSettings.DayStartHour), newGroupFunc, newActivityFunc, fromLocalTime, toLocalTime, timeline);
+                    var activities = GetExchangeActivities(new Dictionary<string, Group>(), m_Credentials, m_Office365CalendarService, new DayStartShift(m_GlobalAppSettings.DayStartHour), newGroupFunc, newActivityFunc, fromLocalTime, toLocalTime, timeline);
                     var result = new DayViewLoadResult(activities.ToArray<Activity>(), new Folder[0], null);
                     resultDictionary.Add(timeline, result);
                 }

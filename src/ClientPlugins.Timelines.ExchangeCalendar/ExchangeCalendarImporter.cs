@@ -21,7 +21,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       Func<Activity> getNewActivity,
       DateTime from,
       DateTime to,
-      Office365CalendarService office365CalenderService,
+      Office365CalendarService office365CalendarService,
       Func<string, string> decryptPassword, TimeSpan dayStartShift)
     {
       object password;
@@ -36,8 +36,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       }
       if (timeline.AccessToken != null)
       {
-        CalendarWithItems[] calendarWithItemsArray = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1.0), to.AddDays(1.0), timeline).ToArrayAsync().Result;
-        Office365TimeZone timezoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+        CalendarWithItems[] calendarWithItemsArray = office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1.0), to.AddDays(1.0), timeline).ToArrayAsync().Result;
+        Office365TimeZone timezoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
         return GetActivities(getNewActivity, getNewGroup, calendarWithItemsArray, from, to, dayStartShift, timezoneSetting, timeline.SelectedCalendars.IsNullOrEmpty());
       }
       throw new Exception("no credentials/password, can't fetch the data");

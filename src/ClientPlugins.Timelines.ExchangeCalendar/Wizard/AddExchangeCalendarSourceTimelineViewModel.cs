@@ -16,7 +16,7 @@ using Microsoft.Identity.Client;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
-	#region AddOffice365CalendarSourceTimelineViewModel
+	#region AddExchangeCalendarSourceTimelineViewModel
 
 	public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
 	{
@@ -31,7 +31,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 		private bool connectionStatusVisible;
 		private bool isAuthSuccess;
 		private Exception error;
-		private bool noCalendarsSeletecMessageVisible;
+		private bool noCalendarsSelectedMessageVisible;
 		private string connectionErrorHelpTopic;
 		private bool calendarListVisible;
 		private Office365CalendarViewModelItem[] calendarList;
@@ -110,13 +110,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 		public bool NoCalendarsSelectedMessageVisible
 		{
-			get { return noCalendarsSeletecMessageVisible; }
+			get { return noCalendarsSelectedMessageVisible; }
 
 			set
 			{
-				if (noCalendarsSeletecMessageVisible == value)
+				if (noCalendarsSelectedMessageVisible == value)
 					return;
-				noCalendarsSeletecMessageVisible = value;
+				noCalendarsSelectedMessageVisible = value;
 				OnPropertyChanged(nameof(NoCalendarsSelectedMessageVisible));
 			}
 		}
@@ -160,12 +160,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			}
 		}
 
-		public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService)
+		public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalendarService)
 		{
 			this.timelineFactory = timelineFactory;
 			this.credentials = credentials;
 			this.auth = authentication;
-			this.office365CalendarService = office365CalenderService;
+			this.office365CalendarService = office365CalendarService;
 
 			Name = Translation.Current["Office365CalendarTimeline_AddReviewPage_AddNewCalendar"];
 			Title = Translation.Current["Office365CalendarTimeline_AddReviewPage_AddNewCalendar"];
