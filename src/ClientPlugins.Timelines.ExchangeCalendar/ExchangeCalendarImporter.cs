@@ -27,11 +27,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       object password;
       if (timeline.Properties.TryGetValue("ExchangeCredentials_Password", out password))
       {
-        object obj;
-        if (timeline.Properties.TryGetValue("ExchangeCredentials_Username", out obj))
+        object username;
+        if (timeline.Properties.TryGetValue("ExchangeCredentials_Username", out username))
         {
-          IEnumerable<CalendarItemType> source = ExchangeCalendarService.GetCalendarItems((string) obj, decryptPassword((string) password), from.AddDays(-1.0), to.AddDays(1.0));
-          return GetActivities(getNewActivity, getNewGroup, source.ToArray(), from, to, dayStartShift);
+          IEnumerable<CalendarItemType> calendarItems = ExchangeCalendarService.GetCalendarItems((string) username, decryptPassword((string) password), from.AddDays(-1.0), to.AddDays(1.0));
+          return GetActivities(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
         }
       }
       if (timeline.AccessToken != null)
@@ -51,23 +51,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       DateTime to,
       TimeSpan dayStartShift, Office365TimeZone timeZone, bool setDefaultGroup)
     {
-      System.TimeZoneInfo ianaTimeZoneInfo = null;
-      ianaTimeZoneInfo = System.TimeZoneInfo.FindSystemTimeZoneById(timeZone.TimeZone);
+      System.TimeZoneInfo ianaTimeZoneInfo = System.TimeZoneInfo.FindSystemTimeZoneById(timeZone.TimeZone);
       
       List<Activity> activityList = new List<Activity>();
-      CalendarWithItems[] calendarWithItemsArray = calendarItems;
 
-      for (int index1 = 0; index1 < calendarWithItemsArray.Length; ++index1)
+      foreach (CalendarWithItems calendarWithItems in calendarItems)
       {
-        CalendarWithItems calendarWithItems = calendarWithItemsArray[index1];
+        Group group = setDefaultGroup ? getNewGroup().SetDefaultGroup() : getNewGroup().SetGroup(calendarWithItems.Calendar.Name, calendarWithItems.Calendar.Color);
 
-          Group group = setDefaultGroup ? getNewGroup().SetDefaultGroup() : getNewGroup().SetGroup(calendarWithItems.Calendar.Name, calendarWithItems.Calendar.Color);
-
-          CalendarItem[] items = calendarWithItems.Items;
-        for (int index2 = 0; index2 < items.Length; ++index2)
+        foreach (CalendarItem calendarItem in calendarWithItems.Items)
         {
-          CalendarItem calendarItem = items[index2];
-
           if (calendarItem.IsAllDay && from.GetShiftedTime(dayStartShift) != calendarItem.Start.DateTime)
           {
             continue;
@@ -79,11 +72,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Activity activity = getNewActivity();
             activity.SourceId = calendarItem.Id;
             string subject = calendarItem.Subject;
-            Location location = calendarItem.Location;
-            string str1 = (!string.IsNullOrEmpty(location != null ? location.DisplayName : null) ? $", at {calendarItem.Location.DisplayName}" : "");
-            List<object> categories = calendarItem.Categories;
-            string str2 = ((categories != null ? (categories.Count > 0 ? 1 : 0) : 0) != 0 ? $", categories: {string.Join(", ", calendarItem.Categories)}" : "");
-            activity.DisplayName = $"{subject}{str1}{str2}";
+            string atLocation = !string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? $", at {calendarItem.Location.DisplayName}" : "";
+            string withCategories = calendarItem.Categories?.Count > 0 ? $", categories: {string.Join(", ", calendarItem.Categories)}" : "";
+            activity.DisplayName = $"{subject}{atLocation}{withCategories}";
             string tooltipDescription = calendarItem.Subject;
             activity.Group = group;
             activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltipDescription);
@@ -111,7 +102,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       group.DisplayName = "Calendar";
       group.SourceId = "Calendar";
       group.DisplayKey = group.DisplayName;
-      group.Color = ColorHelper.RgbValuesToColor((byte) 0, (byte) 0, (byte) 0);
+      group.Color = ColorHelper.RgbValuesToColor(0, 0, 0);
       return group;
     }
 
@@ -120,7 +111,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       group.DisplayName = groupName;
       group.SourceId = groupName;
       group.DisplayKey = group.DisplayName;
-      group.Color = groupColor != null ? ColorHelper.ToRgb(groupColor) : ColorHelper.RgbValuesToColor((byte) 0, (byte) 0, (byte) 0);
+      group.Color = groupColor != null ? ColorHelper.ToRgb(groupColor) : ColorHelper.RgbValuesToColor(0, 0, 0);
       return group;
     }
 
@@ -137,7 +128,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       group.DisplayName = "Calendar";
       group.DisplayKey = group.DisplayName;
       group.SourceId = "Calendar";
-      group.Color = ColorHelper.RgbValuesToColor((byte) 0, (byte) 0, (byte) 0);
+      group.Color = ColorHelper.RgbValuesToColor(0, 0, 0);
       foreach (CalendarItemType calendarItemType in calendarItems)
       {
         if (calendarItemType.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != calendarItemType.Start.ToLocalTime()
@@ -146,13 +137,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         Activity activity = getNewActivity();
         activity.SourceId = calendarItemType.ItemId.Id;
         string subject = calendarItemType.Subject;
-        string str1 = !string.IsNullOrEmpty(calendarItemType.Location) ? $", at {calendarItemType.Location}" : "";
-        string str2 = calendarItemType.Categories != null && calendarItemType.Categories.Length != 0 ? $", categories: {string.Join(", ", calendarItemType.Categories)}" : "";
-        activity.DisplayName = $"{subject}{str1}{str2}";
-        string s = calendarItemType.Subject;
+        string atLocation = !string.IsNullOrEmpty(calendarItemType.Location) ? $", at {calendarItemType.Location}" : "";
+        string withCategories = calendarItemType.Categories != null && calendarItemType.Categories.Length != 0 ? $", categories: {string.Join(", ", calendarItemType.Categories)}" : "";
+        activity.DisplayName = $"{subject}{atLocation}{withCategories}";
+        string tooltipDescription = calendarItemType.Subject;
         activity.Group = group;
-        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(s);
-        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(s);
+        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltipDescription);
+        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltipDescription);
         if (calendarItemType.IsAllDayEvent)
         {
           activity.StartTime = from;

@@ -69,7 +69,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 
             var ofRealItemsType = (ArrayOfRealItemsType)((FindItemResponseMessageType)response.FindItemResponse1.ResponseMessages.Items[0]).RootFolder.Item;
 
-            if ((ofRealItemsType.Items == null ? 0 : 1) == 0)
+            if (ofRealItemsType.Items == null)
                 return new CalendarItemType[0];
 
             return ofRealItemsType.Items.Cast<CalendarItemType>();

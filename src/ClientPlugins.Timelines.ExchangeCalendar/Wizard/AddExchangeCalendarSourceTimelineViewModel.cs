@@ -258,7 +258,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			if (State.EditedTimeline != null)
 				return ((ExchangeCalendarTimeline)State.EditedTimeline).Color;
 
-			return ColorHelper.RgbValuesToColor((byte)8, (byte)29, (byte)64);
+			return ColorHelper.RgbValuesToColor(8, 29, 64);
 		}
 
 		private bool AddOffice365Calendar()
