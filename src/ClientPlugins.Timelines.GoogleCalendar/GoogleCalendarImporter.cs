@@ -28,11 +28,11 @@ public class GoogleCalendarImporter
         {
             var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
-            var groupActivity = createGroup();
-            groupActivity.DisplayName = calendarEventGroup.Title;
-            groupActivity.DisplayKey  = groupActivity.DisplayName;
-            ((TimelineEntity)groupActivity).SourceId = calendarEventGroup.Id;
-            groupActivity.Color       = calendarEventGroup.Color;
+            var group = createGroup();
+            group.DisplayName = calendarEventGroup.Title;
+            group.DisplayKey  = group.DisplayName;
+            group.SourceId = calendarEventGroup.Id;
+            group.Color       = calendarEventGroup.Color;
 
             return calendarEventGroup.CalendarEvents.Where(e =>
             {
@@ -50,14 +50,14 @@ public class GoogleCalendarImporter
             }).Select(calendarEvent =>
             {
                 var activity = createActivity();
-                ((TimelineEntity)activity).SourceId = $"{groupActivity.GroupId}-{calendarEvent.Id}";
+                activity.SourceId = $"{group.GroupId}-{calendarEvent.Id}";
                 activity.DisplayName = calendarEvent.Summary + (!string.IsNullOrEmpty(calendarEvent.Location) ? $" ( {calendarEvent.Location})" : "");
 
                 var description = calendarEvent.Description;
                 activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
                 activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
 
-                activity.Group = groupActivity;
+                activity.Group = group;
                 if (!calendarEvent.IsAllDay)
                 {
                     if (from > calendarEvent.StartTime.DateTime)

@@ -98,16 +98,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             return calendarList.Items.Select(ConvertApiCalendarToGoogleCalendarListItem).ToArray();
         }
 
-        GoogleCalendarListItem ConvertApiCalendarToGoogleCalendarListItem(CalendarListEntry apiParticipant)
+        GoogleCalendarListItem ConvertApiCalendarToGoogleCalendarListItem(CalendarListEntry apiCalendar)
         {
             return new GoogleCalendarListItem
                    {
                        IsChecked = false,
-                       Summary = apiParticipant.Summary,
-                       Id = apiParticipant.Id,
-                       Description = apiParticipant.Description,
+                       Summary = apiCalendar.Summary,
+                       Id = apiCalendar.Id,
+                       Description = apiCalendar.Description,
                        BackgroundColor = new SolidColorBrush(
-                           ToMediaColor(ColorHelper.ToArgb(apiParticipant.BackgroundColor)))
+                           ToMediaColor(ColorHelper.ToArgb(apiCalendar.BackgroundColor)))
                    };
         }
 
