@@ -48,11 +48,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         List<Finkit.ManicTime.Plugins.Activities.Activity> activities = new List<Finkit.ManicTime.Plugins.Activities.Activity>();
         OutlookGroups groups = new OutlookGroups();
 
-        object categories = Invoke(outlook, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] {"MAPI"});
+        object mapiNamespace = Invoke(outlook, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] {"MAPI"});
         try
         {
-          var enumerable = (System.Collections.IEnumerable)Invoke(categories, "Categories", System.Reflection.BindingFlags.GetProperty, new object[] { });
-          foreach (var category in enumerable)
+          var categories = (System.Collections.IEnumerable)Invoke(mapiNamespace, "Categories", System.Reflection.BindingFlags.GetProperty, new object[] { });
+          foreach (var category in categories)
           {
             var group = getNewGroup();
             group.DisplayName = Invoke(category, "Name", System.Reflection.BindingFlags.GetProperty, new object[] { }).ToString();
@@ -63,7 +63,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             groups.Add(group);
           }
 
-          System.Runtime.InteropServices.Marshal.ReleaseComObject(enumerable);
+          System.Runtime.InteropServices.Marshal.ReleaseComObject(categories);
         }
         catch (COMException)
         {
@@ -74,7 +74,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         foreach (OutlookCalendar outlookCalendar in outlookCalendars)
         {
           var calendarObject = outlookCalendar.OutlookCalendarId == null
-            ? Invoke(categories, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, new object[] { 9 })
+            ? Invoke(mapiNamespace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, new object[] { 9 })
             : Invoke(namespaceOutlook, "GetFolderFromId", System.Reflection.BindingFlags.InvokeMethod, new object[] { outlookCalendar.OutlookCalendarId });
           var itemsObject = Invoke(calendarObject, "Items", System.Reflection.BindingFlags.InvokeMethod, null);
           var calendarCategoryGroup = getNewGroup();
@@ -86,28 +86,28 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           Invoke(itemsObject, "Sort", System.Reflection.BindingFlags.InvokeMethod, new object[] { "[Start]", false });
           Invoke(itemsObject, "IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, new object[] { true });
           object restrictionObject = Invoke(itemsObject, "Restrict", System.Reflection.BindingFlags.InvokeMethod, new object[] { restrictionString });
-          object originalRestrictionObject = Invoke(restrictionObject, "GetFirst", System.Reflection.BindingFlags.InvokeMethod, null);
+          object item = Invoke(restrictionObject, "GetFirst", System.Reflection.BindingFlags.InvokeMethod, null);
           groups.SetDefaultGroup(calendarCategoryGroup);
           Dictionary<string, Finkit.ManicTime.Plugins.Groups.Group> categoryGroups = new Dictionary<string, Finkit.ManicTime.Plugins.Groups.Group>();
-          while (originalRestrictionObject != null)
+          while (item != null)
           {
-            DateTime start = (DateTime)Invoke(originalRestrictionObject, "Start", System.Reflection.BindingFlags.GetProperty, null);
-            DateTime end = (DateTime)Invoke(originalRestrictionObject, "End", System.Reflection.BindingFlags.GetProperty, null);
-            bool isAllDayEvent = (bool)Invoke(originalRestrictionObject, "AllDayEvent", System.Reflection.BindingFlags.GetProperty, null);
+            DateTime start = (DateTime)Invoke(item, "Start", System.Reflection.BindingFlags.GetProperty, null);
+            DateTime end = (DateTime)Invoke(item, "End", System.Reflection.BindingFlags.GetProperty, null);
+            bool isAllDayEvent = (bool)Invoke(item, "AllDayEvent", System.Reflection.BindingFlags.GetProperty, null);
 
             if (!isAllDayEvent && start <= to && end >= from && start < end || isAllDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift))
             {
-              string subject = Invoke(originalRestrictionObject, "Subject", System.Reflection.BindingFlags.GetProperty, null).ToString();
-              string organizer = Invoke(originalRestrictionObject, "Organizer", System.Reflection.BindingFlags.GetProperty, null).ToString();
-              string location = Invoke(originalRestrictionObject, "Location", System.Reflection.BindingFlags.GetProperty, null).ToString();
-              string body = Invoke(originalRestrictionObject, "Body", System.Reflection.BindingFlags.GetProperty, null).ToString();
-              string outlookId = Invoke(originalRestrictionObject, "EntryID", System.Reflection.BindingFlags.GetProperty, null).ToString();
+              string subject = Invoke(item, "Subject", System.Reflection.BindingFlags.GetProperty, null).ToString();
+              string organizer = Invoke(item, "Organizer", System.Reflection.BindingFlags.GetProperty, null).ToString();
+              string location = Invoke(item, "Location", System.Reflection.BindingFlags.GetProperty, null).ToString();
+              string body = Invoke(item, "Body", System.Reflection.BindingFlags.GetProperty, null).ToString();
+              string outlookId = Invoke(item, "EntryID", System.Reflection.BindingFlags.GetProperty, null).ToString();
 
               Finkit.ManicTime.Plugins.Activities.Activity activity = getNewActivity();
               activity.DisplayName = subject + (string.IsNullOrEmpty(organizer) == false ? " [" + organizer + "]" : "");
               activity.SourceId = outlookId;
 
-              string categoryString = Invoke(originalRestrictionObject, "Categories", System.Reflection.BindingFlags.GetProperty, null).ToString();
+              string categoryString = Invoke(item, "Categories", System.Reflection.BindingFlags.GetProperty, null).ToString();
               if (useCategories == true)
               {
                 activity.Group = groups.GetGroup(categoryString);
@@ -148,8 +148,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
               activities.Add(activity);
             }
 
-            Marshal.ReleaseComObject(originalRestrictionObject);
-            originalRestrictionObject = Invoke(restrictionObject, "GetNext", System.Reflection.BindingFlags.InvokeMethod, null);
+            Marshal.ReleaseComObject(item);
+            item = Invoke(restrictionObject, "GetNext", System.Reflection.BindingFlags.InvokeMethod, null);
           }
 
           Marshal.ReleaseComObject(restrictionObject);
@@ -157,7 +157,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           Marshal.ReleaseComObject(calendarObject);
         }
 
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(categories);
+        System.Runtime.InteropServices.Marshal.ReleaseComObject(mapiNamespace);
         Marshal.ReleaseComObject(namespaceOutlook);
         return activities.ToArray();
       }
@@ -202,7 +202,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
       }
     }
 
-    private static void GetChildFolders(List<OutlookCalendarFolder> calendars, string parentFolderPrefix, object folders, int maxRecursionLevel)
+    private static void GetChildFolders(List<OutlookCalendarFolder> calendars, string parentFolderPrefix, object folders, int recursionLevel)
     {
       object folder = Invoke(folders, "GetFirst", System.Reflection.BindingFlags.InvokeMethod, null);
 
@@ -223,9 +223,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           }
 
           var childFolders = Invoke(folder, "Folders", System.Reflection.BindingFlags.GetProperty, new object[] { });
-          if (Convert.ToInt32(folderType) == 1 || maxRecursionLevel <= 1)
+          if (Convert.ToInt32(folderType) == 1 || recursionLevel <= 1)
           {
-            GetChildFolders(calendars, string.IsNullOrEmpty(parentFolderPrefix) ? name.ToString() : parentFolderPrefix + @"\" + (name == null ? null : name.ToString()), childFolders, maxRecursionLevel + 1);
+            GetChildFolders(calendars, string.IsNullOrEmpty(parentFolderPrefix) ? name.ToString() : parentFolderPrefix + @"\" + (name == null ? null : name.ToString()), childFolders, recursionLevel + 1);
           }
 
           Marshal.ReleaseComObject(childFolders);
