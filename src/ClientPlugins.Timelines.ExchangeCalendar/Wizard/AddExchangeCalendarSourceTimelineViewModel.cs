@@ -342,8 +342,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 		private bool CanModify()
 		{
-			bool result = TestConnectionCommand.CanExecute = true;
-			return result;
+			return TestConnectionCommand.CanExecute = true;
 		}
 
 		private bool OnCanMove()
