@@ -1,5 +1,4 @@
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.AppSettings;
